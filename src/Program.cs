@@ -1,0 +1,218 @@
+using System;
+using System.Text;
+using System.Net.Sockets;
+using System.Threading;
+using System.IO;
+
+namespace netlist
+{
+    class Program
+    {
+        private static int port = 8080;
+        static TcpListener myhttplistener;
+        static void dowork(object socke)
+        {
+            Socket sock = (Socket)socke;
+            byte[] bytes = new byte[1024];
+            int revl = sock.Receive(bytes, bytes.Length, 0);
+            // The whole 1024-byte buffer is decoded, unused bytes included. Only the text before
+            // "HTTP" is read afterwards, so the tail does not matter.
+            string requestData = Encoding.UTF8.GetString(bytes);
+
+            string returndata="";
+
+            int posa = requestData.IndexOf("/");
+
+            int posb = requestData.IndexOf("HTTP");
+
+            // The path runs from the first '/' to the first "HTTP". "GET /ind.py?q=x HTTP/1.1"
+            // gives "/ind.py?q=x " with a trailing space, which the Trim below removes.
+            if (posa < 0 || posb < posa)
+            {
+                sock.Close();
+                return;
+            }
+
+            string reqfile = requestData.Substring(posa, posb - posa);
+
+            if (reqfile.IndexOf("/ind.py")>= 0)
+            {
+                string[] strs = reqfile.Split('?');
+
+                if (strs.Length < 2)
+                {
+                    sock.Close();
+                    return;
+                }
+
+                // Only a query with a single parameter is handled here.
+                if (strs[1].IndexOf('&') == -1)
+                {
+
+                    // The value is the text after the first '='. The parameter name itself is
+                    // never checked.
+                    string[] strs2 = strs[1].Split('=');
+
+                    if (strs2.Length < 2)
+                    {
+                        sock.Close();
+                        return;
+                    }
+
+                    string str = strs2[1].Trim();
+                    string fhappname;
+                    fhappname = System.Web.HttpUtility.UrlDecode(str);
+
+                    Console.WriteLine(fhappname);
+
+                    // The list ends with '|', so the split leaves an empty last element. The loops
+                    // stop at Length - 1 to skip it: "a.apk|b.apk|" gives 3 elements and 2
+                    // entries.
+                    string[] strs3 = files.Split('|');
+
+                    // The keyword is matched after trimming and lowercasing, so "AllApps" also
+                    // lists everything.
+                    if (fhappname.Trim().ToLower() == "allapps")
+                    {
+                        for (int i = 0; i < strs3.Length - 1; i++)
+                        {
+                            // The size comes from the same folder that Main scanned, so both paths
+                            // must stay the same.
+                            FileInfo fi2 = new FileInfo(@"D:\apk\" + strs3[i]);
+                            returndata += "<dd class=\"dd_lm\"><div class=\"icon_ctn\">";
+
+                            returndata += "<img class=\"icon\" src=\"icons/";
+
+                            returndata += strs3[i].ToString() + ".png";
+
+                            returndata += "\" width=\"48\" height=\"48\"> </div><div class=\"btn btn_lm\" onclick=\"javascript:window.location.href='";
+
+                            returndata += strs3[i].ToString() + "';\" ";
+
+                            returndata += ">免费下载</div><div class=\"txt_ctn\"><div class=\"name name_lm\">";
+
+                            returndata += strs3[i].ToString();
+
+                            returndata += "</div><div style=\"margin:10px\"><div class=\"info info_lm\">";
+
+                            // Integer division truncates. 5,500,000 bytes shows as 5M, and any
+                            // file under 1 MB shows as 0M.
+                            returndata += (fi2.Length / 1024 / 1024).ToString();
+
+                            returndata += "M</div></div><div class=\"info info_lm\">";
+
+                            returndata += "</div> </div></dd>";
+                        }
+                        string httppageb;
+
+                        httppageb = "HTTP/1.0 200OK\r\n";
+                        httppageb += "Server:diy ser \r\n";
+                        httppageb += "Content-Type:text/html;charset=utf-8\r\n";
+                        httppageb += "Accept-Ranges:byte\r\n";
+                        // Content-length must count UTF-8 bytes, not characters, because the
+                        // button text is multi-byte.
+                        httppageb += "Content-length:" + Encoding.UTF8.GetBytes(returndata).Length + "\r\n\r\n";
+
+                        string str2 = httppageb + returndata;
+
+                        sock.Send(Encoding.UTF8.GetBytes(str2), Encoding.UTF8.GetBytes(str2).Length, 0);
+                        sock.Close();
+
+                        Console.WriteLine("Request Success！");
+                        // Aborting ends this worker thread once the response has been sent and the
+                        // socket closed.
+                        Thread.CurrentThread.Abort();
+                    }
+                    else
+                    {
+                        for (int i = 0; i < strs3.Length - 1; i++)
+                        {
+                            // This is a case-insensitive substring match on the file name, so an
+                            // empty term matches every app.
+                            if (strs3[i].ToLower().IndexOf(fhappname.ToString().ToLower()) >= 0)
+                            {
+                                FileInfo fi2 = new FileInfo(@"D:\apk\" + strs3[i]);
+                                returndata += "<dd class=\"dd_lm\"><div class=\"icon_ctn\">";
+
+                                returndata += "<img class=\"icon\" src=\"icons/";
+
+                                returndata += strs3[i].ToString() + ".png";
+
+                                returndata += "\" width=\"48\" height=\"48\"> </div><div class=\"btn btn_lm\" onclick=\"javascript:window.location.href='";
+
+                                returndata += strs3[i].ToString() + "';\" ";
+
+                                returndata += ">免费下载</div><div class=\"txt_ctn\"><div class=\"name name_lm\">";
+
+                                returndata += strs3[i].ToString();
+
+                                returndata += "</div><div style=\"margin:10px\"><div class=\"info info_lm\">";
+
+                                returndata += (fi2.Length / 1024 / 1024).ToString();
+
+                                returndata += "M</div></div><div class=\"info info_lm\">";
+
+                                returndata += "</div> </div></dd>";
+                            }
+                        }
+
+
+                        string httppageb;
+
+                        httppageb = "HTTP/1.0 200OK\r\n";
+                        httppageb += "Server:diy ser \r\n";
+                        httppageb += "Content-Type:text/html;charset=utf-8\r\n";
+                        httppageb += "Accept-Ranges:byte\r\n";
+                        httppageb += "Content-length:" + Encoding.UTF8.GetBytes(returndata).Length + "\r\n\r\n";
+
+                        string str2 = httppageb + returndata;
+
+                        sock.Send(Encoding.UTF8.GetBytes(str2), Encoding.UTF8.GetBytes(str2).Length, 0);
+                        sock.Close();
+
+                        Console.WriteLine("Request Success！");
+                        Thread.CurrentThread.Abort();
+                    }
+                }
+            }
+
+
+        }
+
+        private static string files = "";
+        static void Main(string[] args)
+        {
+
+            myhttplistener = new TcpListener(port);
+            myhttplistener.Start();
+
+            string path = @"D:\apk\";
+            DirectoryInfo folder = new DirectoryInfo(path);
+
+            FileInfo[] fileInfo = folder.GetFiles("*.apk");
+
+            if (fileInfo.Length > 0)
+            {
+                foreach (FileInfo NextFile in fileInfo)  //遍历文件
+                {
+                    // The list is built once at startup, so packages added to the folder later
+                    // appear only after a restart.
+                    files += NextFile.Name.ToString() + "|";
+                }
+            }
+
+            while (true)
+            {
+                Socket socket= myhttplistener.AcceptSocket();
+                if (socket.Connected)
+                {
+                    // Each accepted connection gets its own thread, which receives the socket as
+                    // its argument.
+                    Thread thread = new Thread(new ParameterizedThreadStart(dowork));
+                    thread.Start(socket);
+                }
+            } 
+        }
+    }
+
+}
