@@ -9,6 +9,7 @@ namespace netlist
     class Program
     {
         private static int port = 8080;
+        private static string apkfolder = @"D:\apk\";
         static TcpListener myhttplistener;
         static void dowork(object socke)
         {
@@ -76,9 +77,8 @@ namespace netlist
                     {
                         for (int i = 0; i < strs3.Length - 1; i++)
                         {
-                            // The size comes from the same folder that Main scanned, so both paths
-                            // must stay the same.
-                            FileInfo fi2 = new FileInfo(@"D:\apk\" + strs3[i]);
+                            // The size comes from the same folder that Main scanned.
+                            FileInfo fi2 = new FileInfo(Path.Combine(apkfolder, strs3[i]));
                             returndata += "<dd class=\"dd_lm\"><div class=\"icon_ctn\">";
 
                             returndata += "<img class=\"icon\" src=\"icons/";
@@ -131,7 +131,7 @@ namespace netlist
                             // empty term matches every app.
                             if (strs3[i].ToLower().IndexOf(fhappname.ToString().ToLower()) >= 0)
                             {
-                                FileInfo fi2 = new FileInfo(@"D:\apk\" + strs3[i]);
+                                FileInfo fi2 = new FileInfo(Path.Combine(apkfolder, strs3[i]));
                                 returndata += "<dd class=\"dd_lm\"><div class=\"icon_ctn\">";
 
                                 returndata += "<img class=\"icon\" src=\"icons/";
@@ -176,7 +176,7 @@ namespace netlist
                 }
             }
 
-
+            sock.Close();
         }
 
         private static string files = "";
@@ -186,7 +186,11 @@ namespace netlist
             myhttplistener = new TcpListener(port);
             myhttplistener.Start();
 
-            string path = @"D:\apk\";
+            if (args.Length > 0)
+            {
+                apkfolder = args[0];
+            }
+            string path = apkfolder;
             DirectoryInfo folder = new DirectoryInfo(path);
 
             FileInfo[] fileInfo = folder.GetFiles("*.apk");
