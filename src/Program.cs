@@ -15,19 +15,28 @@ namespace netlist
         {
             Socket sock = (Socket)socke;
             byte[] bytes = new byte[1024];
-            int revl = sock.Receive(bytes, bytes.Length, 0);
+            try
+            {
+                int revl = sock.Receive(bytes, bytes.Length, 0);
+            }
+            catch (SocketException)
+            {
+                // The client reset or dropped the connection before its request came.
+                sock.Close();
+                return;
+            }
             // The whole 1024-byte buffer is decoded, unused bytes included. Only the text before
-            // "HTTP" is read afterwards, so the tail does not matter.
+            // " HTTP" is read afterwards, so the tail does not matter.
             string requestData = Encoding.UTF8.GetString(bytes);
 
             string returndata="";
 
             int posa = requestData.IndexOf("/");
 
-            int posb = requestData.IndexOf("HTTP");
+            int posb = requestData.IndexOf(" HTTP");
 
-            // The path runs from the first '/' to the first "HTTP". "GET /ind.py?q=x HTTP/1.1"
-            // gives "/ind.py?q=x " with a trailing space, which the Trim below removes.
+            // The path runs from the first '/' to the first " HTTP", the space before the version.
+            // A term is URL-encoded and holds no space, so a term such as "HTTP" is kept whole.
             if (posa < 0 || posb < posa)
             {
                 sock.Close();
@@ -79,6 +88,11 @@ namespace netlist
                         {
                             // The size comes from the same folder that Main scanned.
                             FileInfo fi2 = new FileInfo(Path.Combine(apkfolder, strs3[i]));
+                            // A package deleted or renamed since the start is left out.
+                            if (!fi2.Exists)
+                            {
+                                continue;
+                            }
                             returndata += "<dd class=\"dd_lm\"><div class=\"icon_ctn\">";
 
                             returndata += "<img class=\"icon\" src=\"icons/";
@@ -105,7 +119,7 @@ namespace netlist
                         }
                         string httppageb;
 
-                        httppageb = "HTTP/1.0 200OK\r\n";
+                        httppageb = "HTTP/1.0 200 OK\r\n";
                         httppageb += "Server:diy ser \r\n";
                         httppageb += "Content-Type:text/html;charset=utf-8\r\n";
                         httppageb += "Accept-Ranges:byte\r\n";
@@ -132,6 +146,10 @@ namespace netlist
                             if (strs3[i].ToLower().IndexOf(fhappname.ToString().ToLower()) >= 0)
                             {
                                 FileInfo fi2 = new FileInfo(Path.Combine(apkfolder, strs3[i]));
+                                if (!fi2.Exists)
+                                {
+                                    continue;
+                                }
                                 returndata += "<dd class=\"dd_lm\"><div class=\"icon_ctn\">";
 
                                 returndata += "<img class=\"icon\" src=\"icons/";
@@ -159,7 +177,7 @@ namespace netlist
 
                         string httppageb;
 
-                        httppageb = "HTTP/1.0 200OK\r\n";
+                        httppageb = "HTTP/1.0 200 OK\r\n";
                         httppageb += "Server:diy ser \r\n";
                         httppageb += "Content-Type:text/html;charset=utf-8\r\n";
                         httppageb += "Accept-Ranges:byte\r\n";
