@@ -17,7 +17,7 @@ namespace netlist
             byte[] bytes = new byte[1024];
             try
             {
-                int revl = sock.Receive(bytes, bytes.Length, 0);
+                sock.Receive(bytes, bytes.Length, 0);
             }
             catch (SocketException)
             {
@@ -97,15 +97,15 @@ namespace netlist
 
                             returndata += "<img class=\"icon\" src=\"icons/";
 
-                            returndata += strs3[i].ToString() + ".png";
+                            returndata += strs3[i] + ".png";
 
                             returndata += "\" width=\"48\" height=\"48\"> </div><div class=\"btn btn_lm\" onclick=\"javascript:window.location.href='";
 
-                            returndata += strs3[i].ToString() + "';\" ";
+                            returndata += strs3[i] + "';\" ";
 
                             returndata += ">免费下载</div><div class=\"txt_ctn\"><div class=\"name name_lm\">";
 
-                            returndata += strs3[i].ToString();
+                            returndata += strs3[i];
 
                             returndata += "</div><div style=\"margin:10px\"><div class=\"info info_lm\">";
 
@@ -143,7 +143,7 @@ namespace netlist
                         {
                             // This is a case-insensitive substring match on the file name, so an
                             // empty term matches every app.
-                            if (strs3[i].ToLower().IndexOf(fhappname.ToString().ToLower()) >= 0)
+                            if (strs3[i].ToLower().IndexOf(fhappname.ToLower()) >= 0)
                             {
                                 FileInfo fi2 = new FileInfo(Path.Combine(apkfolder, strs3[i]));
                                 if (!fi2.Exists)
@@ -154,15 +154,15 @@ namespace netlist
 
                                 returndata += "<img class=\"icon\" src=\"icons/";
 
-                                returndata += strs3[i].ToString() + ".png";
+                                returndata += strs3[i] + ".png";
 
                                 returndata += "\" width=\"48\" height=\"48\"> </div><div class=\"btn btn_lm\" onclick=\"javascript:window.location.href='";
 
-                                returndata += strs3[i].ToString() + "';\" ";
+                                returndata += strs3[i] + "';\" ";
 
                                 returndata += ">免费下载</div><div class=\"txt_ctn\"><div class=\"name name_lm\">";
 
-                                returndata += strs3[i].ToString();
+                                returndata += strs3[i];
 
                                 returndata += "</div><div style=\"margin:10px\"><div class=\"info info_lm\">";
 
@@ -208,8 +208,7 @@ namespace netlist
             {
                 apkfolder = args[0];
             }
-            string path = apkfolder;
-            DirectoryInfo folder = new DirectoryInfo(path);
+            DirectoryInfo folder = new DirectoryInfo(apkfolder);
 
             FileInfo[] fileInfo = folder.GetFiles("*.apk");
 
@@ -219,7 +218,7 @@ namespace netlist
                 {
                     // The list is built once at startup, so packages added to the folder later
                     // appear only after a restart.
-                    files += NextFile.Name.ToString() + "|";
+                    files += NextFile.Name + "|";
                 }
             }
 
