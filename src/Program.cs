@@ -31,65 +31,65 @@ namespace netlist
 
             string returndata="";
 
-            int posa = requestData.IndexOf("/");
+            int pathstart = requestData.IndexOf("/");
 
-            int posb = requestData.IndexOf(" HTTP");
+            int pathend = requestData.IndexOf(" HTTP");
 
             // The path runs from the first '/' to the first " HTTP", the space before the version.
             // A term is URL-encoded and holds no space, so a term such as "HTTP" is kept whole.
-            if (posa < 0 || posb < posa)
+            if (pathstart < 0 || pathend < pathstart)
             {
                 sock.Close();
                 return;
             }
 
-            string reqfile = requestData.Substring(posa, posb - posa);
+            string reqfile = requestData.Substring(pathstart, pathend - pathstart);
 
             if (reqfile.IndexOf("/ind.py")>= 0)
             {
-                string[] strs = reqfile.Split('?');
+                string[] pathparts = reqfile.Split('?');
 
-                if (strs.Length < 2)
+                if (pathparts.Length < 2)
                 {
                     sock.Close();
                     return;
                 }
 
                 // Only a query with a single parameter is handled here.
-                if (strs[1].IndexOf('&') == -1)
+                if (pathparts[1].IndexOf('&') == -1)
                 {
 
                     // The value is the text after the first '='. The parameter name itself is
                     // never checked.
-                    string[] strs2 = strs[1].Split('=');
+                    string[] queryparts = pathparts[1].Split('=');
 
-                    if (strs2.Length < 2)
+                    if (queryparts.Length < 2)
                     {
                         sock.Close();
                         return;
                     }
 
-                    string str = strs2[1].Trim();
+                    string encodedname = queryparts[1].Trim();
                     string fhappname;
-                    fhappname = System.Web.HttpUtility.UrlDecode(str);
+                    fhappname = System.Web.HttpUtility.UrlDecode(encodedname);
 
                     Console.WriteLine(fhappname);
 
                     // The list ends with '|', so the split leaves an empty last element. The loops
                     // stop at Length - 1 to skip it: "a.apk|b.apk|" gives 3 elements and 2
                     // entries.
-                    string[] strs3 = files.Split('|');
+                    string[] apknames = files.Split('|');
 
                     // The keyword is matched after trimming and lowercasing, so "AllApps" also
                     // lists everything.
                     if (fhappname.Trim().ToLower() == "allapps")
                     {
-                        for (int i = 0; i < strs3.Length - 1; i++)
+                        for (int i = 0; i < apknames.Length - 1; i++)
                         {
                             // The size comes from the same folder that Main scanned.
-                            FileInfo fi2 = new FileInfo(Path.Combine(apkfolder, strs3[i]));
+                            FileInfo apkfile = new FileInfo(Path.Combine(apkfolder, apknames[i]));
                             // A package deleted or renamed since the start is left out.
-                            if (!fi2.Exists)
+                            if (!apkfile.Exists)
                             {
                                 continue;
                             }
@@ -97,39 +97,39 @@ namespace netlist
 
                             returndata += "<img class=\"icon\" src=\"icons/";
 
-                            returndata += strs3[i] + ".png";
+                            returndata += apknames[i] + ".png";
 
                             returndata += "\" width=\"48\" height=\"48\"> </div><div class=\"btn btn_lm\" onclick=\"javascript:window.location.href='";
 
-                            returndata += strs3[i] + "';\" ";
+                            returndata += apknames[i] + "';\" ";
 
                             returndata += ">免费下载</div><div class=\"txt_ctn\"><div class=\"name name_lm\">";
 
-                            returndata += strs3[i];
+                            returndata += apknames[i];
 
                             returndata += "</div><div style=\"margin:10px\"><div class=\"info info_lm\">";
 
                             // Integer division truncates. 5,500,000 bytes shows as 5M, and any
                             // file under 1 MB shows as 0M.
-                            returndata += (fi2.Length / 1024 / 1024).ToString();
+                            returndata += (apkfile.Length / 1024 / 1024).ToString();
 
                             returndata += "M</div></div><div class=\"info info_lm\">";
 
                             returndata += "</div> </div></dd>";
                         }
-                        string httppageb;
+                        string httpheader;
 
-                        httppageb = "HTTP/1.0 200 OK\r\n";
-                        httppageb += "Server:diy ser \r\n";
-                        httppageb += "Content-Type:text/html;charset=utf-8\r\n";
-                        httppageb += "Accept-Ranges:byte\r\n";
+                        httpheader = "HTTP/1.0 200 OK\r\n";
+                        httpheader += "Server:diy ser \r\n";
+                        httpheader += "Content-Type:text/html;charset=utf-8\r\n";
+                        httpheader += "Accept-Ranges:byte\r\n";
                         // Content-length must count UTF-8 bytes, not characters, because the
                         // button text is multi-byte.
-                        httppageb += "Content-length:" + Encoding.UTF8.GetBytes(returndata).Length + "\r\n\r\n";
+                        httpheader += "Content-length:" + Encoding.UTF8.GetBytes(returndata).Length + "\r\n\r\n";
 
-                        string str2 = httppageb + returndata;
+                        string httppage = httpheader + returndata;
 
-                        sock.Send(Encoding.UTF8.GetBytes(str2), Encoding.UTF8.GetBytes(str2).Length, 0);
+                        sock.Send(Encoding.UTF8.GetBytes(httppage), Encoding.UTF8.GetBytes(httppage).Length, 0);
                         sock.Close();
 
                         Console.WriteLine("Request Success！");
@@ -139,14 +139,14 @@ namespace netlist
                     }
                     else
                     {
-                        for (int i = 0; i < strs3.Length - 1; i++)
+                        for (int i = 0; i < apknames.Length - 1; i++)
                         {
                             // This is a case-insensitive substring match on the file name, so an
                             // empty term matches every app.
-                            if (strs3[i].ToLower().IndexOf(fhappname.ToLower()) >= 0)
+                            if (apknames[i].ToLower().IndexOf(fhappname.ToLower()) >= 0)
                             {
-                                FileInfo fi2 = new FileInfo(Path.Combine(apkfolder, strs3[i]));
-                                if (!fi2.Exists)
+                                FileInfo apkfile = new FileInfo(Path.Combine(apkfolder, apknames[i]));
+                                if (!apkfile.Exists)
                                 {
                                     continue;
                                 }
@@ -154,19 +154,19 @@ namespace netlist
 
                                 returndata += "<img class=\"icon\" src=\"icons/";
 
-                                returndata += strs3[i] + ".png";
+                                returndata += apknames[i] + ".png";
 
                                 returndata += "\" width=\"48\" height=\"48\"> </div><div class=\"btn btn_lm\" onclick=\"javascript:window.location.href='";
 
-                                returndata += strs3[i] + "';\" ";
+                                returndata += apknames[i] + "';\" ";
 
                                 returndata += ">免费下载</div><div class=\"txt_ctn\"><div class=\"name name_lm\">";
 
-                                returndata += strs3[i];
+                                returndata += apknames[i];
 
                                 returndata += "</div><div style=\"margin:10px\"><div class=\"info info_lm\">";
 
-                                returndata += (fi2.Length / 1024 / 1024).ToString();
+                                returndata += (apkfile.Length / 1024 / 1024).ToString();
 
                                 returndata += "M</div></div><div class=\"info info_lm\">";
 
@@ -175,17 +175,17 @@ namespace netlist
                         }
 
 
-                        string httppageb;
+                        string httpheader;
 
-                        httppageb = "HTTP/1.0 200 OK\r\n";
-                        httppageb += "Server:diy ser \r\n";
-                        httppageb += "Content-Type:text/html;charset=utf-8\r\n";
-                        httppageb += "Accept-Ranges:byte\r\n";
-                        httppageb += "Content-length:" + Encoding.UTF8.GetBytes(returndata).Length + "\r\n\r\n";
+                        httpheader = "HTTP/1.0 200 OK\r\n";
+                        httpheader += "Server:diy ser \r\n";
+                        httpheader += "Content-Type:text/html;charset=utf-8\r\n";
+                        httpheader += "Accept-Ranges:byte\r\n";
+                        httpheader += "Content-length:" + Encoding.UTF8.GetBytes(returndata).Length + "\r\n\r\n";
 
-                        string str2 = httppageb + returndata;
+                        string httppage = httpheader + returndata;
 
-                        sock.Send(Encoding.UTF8.GetBytes(str2), Encoding.UTF8.GetBytes(str2).Length, 0);
+                        sock.Send(Encoding.UTF8.GetBytes(httppage), Encoding.UTF8.GetBytes(httppage).Length, 0);
                         sock.Close();
 
                         Console.WriteLine("Request Success！");
